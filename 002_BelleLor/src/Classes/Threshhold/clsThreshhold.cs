@@ -1,0 +1,6 @@
+namespace BelleLor.Classes.Threshhold
+{
+    public class clsThreshhold
+    {
+    }
+}
