@@ -28,7 +28,7 @@ namespace GarneNor
             // This runs on the first use of the class, so the folder exists before the first
             // write.
             currentApplicationDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-            path = currentApplicationDirectory + "\\errors\\device_error.log";
+            path = Path.Combine(currentApplicationDirectory, "errors", "device_error.log");
 
             testToolPath();
         }

@@ -538,7 +538,7 @@ namespace GarneNor
                             tmpDeviceType = enDeviceType.universal;
                             break;
                     }
-                else if (deviceType.Contains("Gustometer"))
+                else if (deviceName.Contains("Gustometer"))
                 {
                     if (deviceType.Trim() == "G2P")
                     {

@@ -2,6 +2,7 @@ using GarneNor.Classes;
 using GarneNor.Classes.EventHelpers;
 using GarneNor.Classes.Helpers;
 using GarneNor.Enums;
+using FTD2XX_NET;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
