@@ -34,7 +34,7 @@ namespace Tests
         {
             LeaveTestContext();
             int answers = 0;
-            var device = new clsDeviceOlfactometer(serial, type, 9600, new clsInlineContext());
+            var device = new clsDeviceOlfactometer(serial, type, 9600, new BelleLorServer.clsInlineContext());
             device.onAnnounceChannels += (s, e) => Interlocked.Increment(ref answers);
             device.onAnnounceDeviceType += (s, e) => Interlocked.Increment(ref answers);
             device.onAnnounceTrigger += (s, e) => { };
@@ -64,13 +64,5 @@ namespace Tests
             }
             return true;
         }
-    }
-
-    /// <summary>
-    /// Runs the device's posts in order on the posting thread, in place of a UI dispatcher.
-    /// </summary>
-    internal class clsInlineContext : SynchronizationContext
-    {
-        public override void Post(SendOrPostCallback d, object state) => d(state);
     }
 }
