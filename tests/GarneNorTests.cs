@@ -270,6 +270,31 @@ namespace Tests
         }
 
         [Fact]
+        public void AuroraAcquisitionStartsOnTheFirstToggleAndStopsOnTheNext()
+        {
+            var device = clsTestHelper.Open("FT0004", enDeviceType.unknown);
+            var raw = new ConcurrentQueue<clsRawDataReceivedEventArgs>();
+            device.onRawDataReceived += (s, e) => raw.Enqueue(e);
+            try
+            {
+                Assert.True(device.ToggleAuroraAquisition());
+                Assert.Equal(enSniffSensorState.Enabled, device.SniffSensorState);
+                Assert.True(clsTestHelper.WaitFor(() => raw.Any(x => x.LastTime.RawValue == 0) && raw.Any(x => x.LastTime.RawValue == 1)), "port values");
+
+                Assert.False(device.ToggleAuroraAquisition());
+                Assert.Equal(enSniffSensorState.Disabled, device.SniffSensorState);
+                Thread.Sleep(100);
+                int stopped = device.PinAuditDataList.Count;
+                Thread.Sleep(700);
+                Assert.Equal(stopped, device.PinAuditDataList.Count);
+            }
+            finally
+            {
+                device.Close();
+            }
+        }
+
+        [Fact]
         public void GustometerPumpSpeedsComeBackFromTheDevice()
         {
             var device = clsTestHelper.Open("FT0002", enDeviceType.ALBEZOGustometer2P);

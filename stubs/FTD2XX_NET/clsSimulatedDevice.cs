@@ -1,8 +1,8 @@
 // Part of the FTD2XX_NET stand-in: a simulated device (olfactometer, gustometer, EEG interface or
 // sensor) behind one simulated FTDI adapter. It answers the "@cmd,args!" frames that GarneNor sends,
-// streams a breathing signal, TTL edges and pin readings, and keeps its stored channels and type
-// for the life of the process. The devices are listed by the environment variable FTD2XX_DEVICES,
-// entries "serial:name:type" separated by ';'.
+// streams a breathing signal, TTL edges, pin readings and its digital input port, and keeps its
+// stored channels and type for the life of the process. The devices are listed by the environment
+// variable FTD2XX_DEVICES, entries "serial:name:type" separated by ';'.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -70,6 +70,7 @@ namespace FTD2XX_NET
         private Timer responseTimer;
         private Timer ttlTimer;
         private Timer pinAuditTimer;
+        private Timer portTimer;
         #endregion
 
         #region Properties
@@ -133,6 +134,7 @@ namespace FTD2XX_NET
                 this.Stop(ref this.responseTimer);
                 this.Stop(ref this.ttlTimer);
                 this.Stop(ref this.pinAuditTimer);
+                this.Stop(ref this.portTimer);
             }
         }
 
@@ -256,6 +258,16 @@ namespace FTD2XX_NET
                         int interval = Convert.ToInt32(f[2]);
                         this.pinAuditTimer = new Timer(o =>
                             this.Send($"@120,{this.Time},{string.Join(",", pins.Select(p => $"{p}.{PinReading}"))}!"), null, interval, interval);
+                    }
+                    break;
+                case "126":
+                    this.Stop(ref this.portTimer);
+                    if (f.Length > 1 && f[1] == "1")
+                    {
+                        // Stands in for an outside signal on the digital input port: it changes every
+                        // 500 ms, alternating 1 and 0, and each change is reported.
+                        int port = 0;
+                        this.portTimer = new Timer(o => this.Send($"@125,{this.Time},{port ^= 1}!"), null, 500, 500);
                     }
                     break;
                 case "401":

@@ -91,7 +91,7 @@ namespace GarneNor.DeviceDefinitions
 
         private string _PinAuditList;
 
-        private int _PinAuditInterval;
+        private int _PinAuditInterval = -1;
 
         private bool _IsRawDataPinAllowed;
 
