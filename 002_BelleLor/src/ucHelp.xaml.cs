@@ -5,6 +5,7 @@ namespace BelleLor
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
+    using System.Text.RegularExpressions;
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;
@@ -51,10 +52,10 @@ namespace BelleLor
                     tmpLabel.Foreground = Brushes.LightSkyBlue;
                     string fileName = Path.GetFileNameWithoutExtension(fileInfo.FullName);
                     tmpLabel.Content = string.Format("{0} [{1}s]", tmpHelpQueue.name, tmpHelpQueue.getLengthOfTutorial());
-                    // The key drops spaces and dots, so "Quick Start.v2" becomes
-                    // "lblHQuickStartv2". Two files differing only in those characters get the
-                    // same key, and Add then throws.
-                    tmpLabel.Name = string.Format("lblH{0}", fileName.Replace(" ", "").Replace(".", ""));
+                    // The key keeps only the letters, digits, marks and underscores that a control
+                    // name allows, so "Quick Start.v2 (new)" becomes "lblHQuickStartv2new". Two
+                    // files differing only in other characters get the same key, and Add then throws.
+                    tmpLabel.Name = string.Format("lblH{0}", Regex.Replace(fileName, @"[^\p{L}\p{Nl}\p{Mn}\p{Mc}\p{Nd}_]", ""));
                     tmpLabel.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#0066FF"));
                     linkList.Add(tmpLabel.Name, tmpHelpQueue);
                     tmpLabel.MouseDown += tmpLabel_MouseDown;
