@@ -6,8 +6,10 @@ using GarneNor.Enums;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -58,6 +60,15 @@ namespace Tests
             Assert.Equal(("ALBEZO EEG Interface (EGI)", enDeviceType.srEEGTrigger), (found["FT0003"].Text, found["FT0003"].deviceType));
             Assert.Equal(("Lab Box X", enDeviceType.unknown), (found["FT0004"].Text, found["FT0004"].deviceType));
             Assert.Equal("COM3", progress.Single(x => x.deviceID == "FT0001").COMport);
+            var reader = (BackgroundWorker)typeof(DeviceScanner).GetField("dataReceivedHandler", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scanner);
+            Assert.True(clsTestHelper.WaitFor(() => !reader.IsBusy), "the probe's reader ended");
+
+            // A rescan reports each adapter's own port, not the last one listed.
+            scanner.ConnectedDevices.Clear();
+            progress.Clear();
+            scanner.AvailableBaudrates = new uint[] { 9600 };
+            scanner.initializeConnection();
+            Assert.Equal("COM3", progress.Single(x => x.deviceID == "FT0001").COMport);
         }
 
         [Fact]
@@ -65,6 +76,7 @@ namespace Tests
         {
             var scanner = new DeviceScanner() { AvailableBaudrates = new uint[] { 9600 }, IgnoreUnknownDevices = true };
             scanner.onScannerComplete += (s, e) => { };
+            Assert.Null(Record.Exception(() => scanner.CyclePort()));
             scanner.initializeConnection();
             Assert.Empty(scanner.ConnectedDevices);
             Assert.True(scanner.CommError);
@@ -90,6 +102,26 @@ namespace Tests
                 device.Close();
             }
             Assert.Equal(DeviceConnectionState.Disconnected, device.deviceStatus);
+
+            var absent = new clsDeviceOlfactometer("FT0009", enDeviceType.ALBEZOOlfactometer2plus, 9600, new BelleLorServer.clsInlineContext());
+            absent.Open(10000);
+            Assert.Equal(DeviceConnectionState.Disconnected, absent.deviceStatus);
+        }
+
+        [Fact]
+        public void StrayTextUpToAnEndMarkerIsDroppedAndTheNextFrameParsed()
+        {
+            var device = new clsDeviceOlfactometer("FT0001", enDeviceType.ALBEZOOlfactometer2plus, 9600, new BelleLorServer.clsInlineContext());
+            clsTestHelper.Receive(device, "23.612!@903,ALBEZO Olfactometer,2.");
+            clsTestHelper.Receive(device, "0!");
+            Assert.Equal("2.0", device.Version);
+
+            var scanner = new DeviceScanner();
+            var found = new List<string>();
+            scanner.onScannerProgress += (s, e) => found.Add(e.deviceLabel);
+            clsTestHelper.Receive(scanner, "23.612!@901,ALBEZO Olfactometer,1.0!@338,50");
+            clsTestHelper.Receive(scanner, ",43,0!");
+            Assert.Equal(new[] { "ALBEZO Olfactometer 2+" }, found);
         }
 
         [Fact]
@@ -165,6 +197,12 @@ namespace Tests
                 Assert.True(clsTestHelper.WaitFor(() => onsets.Any(x => x.TriggerType == enTriggerType.respiratoryAnalogInhalationOnset), 6000));
                 Assert.True(device.respiratoryFeedback);
                 Assert.Contains(device.myRespiratoryHistory, x => x.RawValue == 812);
+
+                // A short file plays on at its own pace after it wraps.
+                File.WriteAllLines(file, new[] { "deviceTime,rawValue", "0,400", "100,500", "200,600", "300,500" });
+                int played = device.myRespiratoryHistory.Count;
+                device.LoadRespiratoryDataFromFile(file);
+                Assert.True(clsTestHelper.WaitFor(() => device.myRespiratoryHistory.Count >= played + 12, 3000), "played on after the wrap");
             }
             finally
             {
@@ -192,6 +230,16 @@ namespace Tests
             {
                 device.Close();
             }
+        }
+
+        [Fact]
+        public void ResponseSamplesWithTheSameTimestampGiveAFlatSlope()
+        {
+            var device = new clsDeviceOlfactometer("FT0001", enDeviceType.ALBEZOOlfactometer2plus, 9600, new BelleLorServer.clsInlineContext());
+            device.onAnnounceTrigger += (s, e) => { };
+            clsTestHelper.Receive(device, "@140,1000.300,1000.300,1000.300!");
+            Assert.Equal(3, device.myResponseHistory.Count);
+            Assert.Equal(0, device.myResponseHistory.Last().Deriv);
         }
 
         [Fact]

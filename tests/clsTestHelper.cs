@@ -2,6 +2,7 @@ using GarneNor;
 using GarneNor.DeviceDefinitions;
 using System;
 using System.Diagnostics;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Xunit;
@@ -22,7 +23,8 @@ namespace Tests
         internal static void Initialize()
         {
             Environment.SetEnvironmentVariable("FTD2XX_DEVICES", Devices);
-            // The library's readers block pool threads for good; keep enough of them ready.
+            // The library's readers block pool threads while their ports are open; keep enough of
+            // them ready.
             ThreadPool.SetMinThreads(64, 64);
         }
 
@@ -51,6 +53,16 @@ namespace Tests
         internal static void LeaveTestContext()
         {
             SynchronizationContext.SetSynchronizationContext(null);
+        }
+
+        /// <summary>
+        /// Hands text to a device's or the scanner's parser as one read from the adapter would.
+        /// </summary>
+        internal static void Receive(object parser, string text)
+        {
+            FieldInfo buffer = parser.GetType().GetField("receivedBuffer", BindingFlags.NonPublic | BindingFlags.Instance);
+            buffer.SetValue(parser, (string)buffer.GetValue(parser) + text);
+            parser.GetType().GetMethod("prepareBuffer", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(parser, new object[] { 0 });
         }
 
         internal static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)

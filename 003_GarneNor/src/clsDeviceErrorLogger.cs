@@ -61,10 +61,12 @@ namespace GarneNor
 
             sb.AppendLine($"--------------------------------------");
 
-            // Appends to the file, which is created on the first write.
-            StreamWriter sw = new StreamWriter(path, true);
-            sw.WriteLine(sb.ToString());
-            sw.Close();
+            // Appends to the file, which is created on the first write, and closes it even when
+            // the write fails.
+            using (StreamWriter sw = new StreamWriter(path, true))
+            {
+                sw.WriteLine(sb.ToString());
+            }
 
             // The same text also goes to the optional printOutError listener.
             printOutError?.Invoke(sb.ToString());

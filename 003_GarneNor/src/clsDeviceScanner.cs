@@ -48,6 +48,7 @@ namespace GarneNor
         private string _deviveID = "";
         private string _deviceVersion = "";
         private string _baudRate = "";
+        private string _comPortName = "";
         /// <summary>
         /// Holds one entry per serial number. Counter grows with each probe of that adapter. Once
         /// it reaches 10, the prescan leaves the adapter out unless it was identified before
@@ -158,6 +159,7 @@ namespace GarneNor
             if (ftstatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
             {
                 myFtdiDevice.CyclePort();
+                myFtdiDevice.Close();
                 return false;
             }
             // Stored before sending, so a device identified during this probe is recorded with the
@@ -169,36 +171,48 @@ namespace GarneNor
             // Set data characteristics - Data bits, Stop bits, Parity
             ftstatus = myFtdiDevice.SetDataCharacteristics(FTD2XX_NET.FTDI.FT_DATA_BITS.FT_BITS_8, FTD2XX_NET.FTDI.FT_STOP_BITS.FT_STOP_BITS_1, FTD2XX_NET.FTDI.FT_PARITY.FT_PARITY_NONE);
             if (ftstatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
+            {
+                myFtdiDevice.Close();
                 return false;
+            }
 
             // Set flow control - set RTS/CTS flow control
             ftstatus = myFtdiDevice.SetFlowControl(FTD2XX_NET.FTDI.FT_FLOW_CONTROL.FT_FLOW_RTS_CTS, 0x11, 0x13);
             if (ftstatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
+            {
+                myFtdiDevice.Close();
                 return false;
+            }
 
             // Set read timeout to 200 ms, write timeout to 50 ms
             ftstatus = myFtdiDevice.SetTimeouts(200, 50);
             if (ftstatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
+            {
+                myFtdiDevice.Close();
                 return false;
+            }
 
             //Detect COM Port
             string tmpComPortName;
             ftstatus = myFtdiDevice.GetCOMPort(out tmpComPortName);
-            // Each port name is added once. The progress event reports the last name in this list.
+            // Each port name is added once. The progress event reports this probe's port.
             if (!COMPorts.Contains(tmpComPortName))
                 COMPorts.Add(tmpComPortName);
+            _comPortName = tmpComPortName;
 
             #region Send and receive test commands
 
-            // Bytes left over from the previous probe are dropped so they cannot be parsed as a
-            // reply from this adapter.
+            // Bytes and the name left over from the previous probe are dropped so they cannot be
+            // taken as a reply from this adapter.
             receivedBuffer = "";
+            _deviceName = "";
             receivedDataEvent = new System.Threading.AutoResetEvent(false);
             // The driver signals this event when received characters arrive, and ReadData waits on
             // it.
             myFtdiDevice.SetEventNotification(FTD2XX_NET.FTDI.FT_EVENTS.FT_EVENT_RXCHAR, receivedDataEvent);
             dataReceivedHandler = new BackgroundWorker();
             dataReceivedHandler.DoWork += new DoWorkEventHandler(this.ReadData);
+            dataReceivedHandler.WorkerSupportsCancellation = true;
             if (!dataReceivedHandler.IsBusy)
                 dataReceivedHandler.RunWorkerAsync();
 
@@ -217,6 +231,9 @@ namespace GarneNor
                 System.Threading.Thread.Yield();
 
             myFtdiDevice.Close();
+            // The reader is woken to end with its probe.
+            dataReceivedHandler.CancelAsync();
+            receivedDataEvent.Set();
 
             // Each completed probe counts towards the prescan limit of 10.
             var existingTuple = TimeoutTuples.Find(x => x.DeviceID == ftdiDeviceList.SerialNumber);
@@ -286,7 +303,11 @@ namespace GarneNor
                                     // so once it answers at one rate the remaining rates are
                                     // skipped. A failed open or setup also counts towards the
                                     // prescan limit.
-                                    if (this.ConnectedDevices.Find(x => x.deviceID == ftdiDeviceList[i].SerialNumber) == null)
+                                    // The list is locked because the reader adds to it.
+                                    DeviceAddress knownDevice;
+                                    lock (this.ConnectedDevices)
+                                        knownDevice = this.ConnectedDevices.Find(x => x.deviceID == ftdiDeviceList[i].SerialNumber);
+                                    if (knownDevice == null)
                                         if (!this.initializeDevice(i, ftdiDeviceList[i], AvailableBaudrates[j]))
                                             if (existingTuple != null)
                                                 existingTuple.Counter++;
@@ -309,10 +330,11 @@ namespace GarneNor
         
         public void CyclePort()
         {
-            if (myFtdiDevice != null)
-                myFtdiDevice.Close();
+            if (myFtdiDevice == null)
+                return;
             if (myFtdiDevice.CyclePort() != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
                 myFtdiDevice.ResetPort();
+            myFtdiDevice.Close();
         }
         #endregion
 
@@ -321,7 +343,7 @@ namespace GarneNor
         /// <summary>
         /// Runs on a BackgroundWorker and waits for the driver's receive event. Each time it wakes,
         /// it reads every available byte, appends it to receivedBuffer and parses the complete
-        /// frames.
+        /// frames. It ends when its probe cancels it.
         /// </summary>
         private void ReadData(object pSender, DoWorkEventArgs pEventArgs)
         {
@@ -329,9 +351,11 @@ namespace GarneNor
 
             deviceStatus = DeviceConnectionState.Discovered;
 
-            while (true)
+            while (!((BackgroundWorker)pSender).CancellationPending)
             {
                 receivedDataEvent.WaitOne();
+                if (((BackgroundWorker)pSender).CancellationPending)
+                    return;
 
                 // A failed byte count marks the device Disconnected but does not stop the loop.
                 if (myFtdiDevice.GetRxBytesAvailable(ref dwRxBytes) != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
@@ -386,15 +410,15 @@ namespace GarneNor
                         // Another frame is parsed only when a complete one follows.
                         if (receivedBuffer.IndexOf("@") >= 0)
                             if (receivedBuffer.IndexOf("@") < receivedBuffer.IndexOf("!"))
-                                prepareBuffer(deadLock++);
+                                prepareBuffer(deadLock + 1);
                     }
                 }
                 else
                     if (stringEndIndex >= 0)
                 {
-                    // When an end marker comes before the start marker, the text ahead of it is
-                    // dropped.
-                    receivedBuffer = receivedBuffer.Remove(0, stringEndIndex);
+                    // When an end marker comes before the start marker, the text up to and
+                    // including it is dropped.
+                    receivedBuffer = receivedBuffer.Remove(0, stringEndIndex + 1);
                     return;
                 }
             }
@@ -595,15 +619,18 @@ namespace GarneNor
                 existingTuple.Counter = 1;
             }
 
-            if (!this.ConnectedDevices.Exists(x => x.deviceID == deviceID))
+            lock (this.ConnectedDevices)
             {
-                if (this.IgnoreUnknownDevices == false || existingTuple.KnownALBEZO == true)
+                if (!this.ConnectedDevices.Exists(x => x.deviceID == deviceID))
                 {
-                    this.ConnectedDevices.Add(new DeviceAddress(deviceName, deviceID, deviceType, this._baudRate));
+                    if (this.IgnoreUnknownDevices == false || existingTuple.KnownALBEZO == true)
+                    {
+                        this.ConnectedDevices.Add(new DeviceAddress(deviceName, deviceID, deviceType, this._baudRate));
 
-                    // Reports the rate and the last detected port together with the current
-                    // progress fraction.
-                    this.onScannerProgress(null, new clsProgressEventArgs(deviceID, deviceName, _uiBaudRate, COMPorts.Last(), deviceType, progress)); //Event Trigger
+                        // Reports the rate and the probe's port together with the current progress
+                        // fraction.
+                        this.onScannerProgress(null, new clsProgressEventArgs(deviceID, deviceName, _uiBaudRate, _comPortName, deviceType, progress)); //Event Trigger
+                    }
                 }
             }
         }

@@ -102,6 +102,11 @@ namespace GarneNor.DeviceDefinitions
         /// </summary>
         private string receivedBuffer = "";
 
+        /// <summary>
+        /// Held while receivedBuffer is filled and parsed, by the receive worker and file playback
+        /// </summary>
+        private readonly object receivedBufferLock = new object();
+
         #region ethtimer
 
         private System.Timers.Timer aliveTimer = new System.Timers.Timer();
@@ -1261,8 +1266,8 @@ namespace GarneNor.DeviceDefinitions
 
                 this.RespiratoryDateFromFileIndex = 0;
                 this.RespiratoryDateFromFileTimer.Interval = 100;
-                // Each call adds another Elapsed subscription, so loading a file twice fires the
-                // handler twice per tick.
+                // The handler is removed first so that loading a file again keeps one subscription.
+                this.RespiratoryDateFromFileTimer.Elapsed -= this.FakeRespiratoryTimer_Elapsed;
                 this.RespiratoryDateFromFileTimer.Elapsed += this.FakeRespiratoryTimer_Elapsed;
                 this.RespiratoryDateFromFileTimer.Enabled = true;
 
@@ -1277,12 +1282,15 @@ namespace GarneNor.DeviceDefinitions
             // Feeds file samples through the same parser as device data by composing a
             // "@130,time.value,!" frame. The trailing comma gives an empty field, and
             // processCommands skips it because it does not split into two parts.
-            this.receivedBuffer +=
-                string.Format("@130,{0}.{1},!",
-                this.RespiratoryDateFromFile[this.RespiratoryDateFromFileIndex].Key,
-                this.RespiratoryDateFromFile[this.RespiratoryDateFromFileIndex].Value);
+            lock (this.receivedBufferLock)
+            {
+                this.receivedBuffer +=
+                    string.Format("@130,{0}.{1},!",
+                    this.RespiratoryDateFromFile[this.RespiratoryDateFromFileIndex].Key,
+                    this.RespiratoryDateFromFile[this.RespiratoryDateFromFileIndex].Value);
 
-            this.prepareBuffer();
+                this.prepareBuffer();
+            }
 
             // jump up one data point each x microseconds,...
             // ...and restart with the first one after end is reached
@@ -1292,20 +1300,19 @@ namespace GarneNor.DeviceDefinitions
                 ? this.RespiratoryDateFromFileIndex + 1
                 : 0;
 
-            // After a wrap, the interval becomes the absolute time of the first sample rather than
-            // a gap between samples. The first sample's key is device time minus 500.
+            // After a wrap, the first sample follows after the 100 ms set at loading.
             if (this.RespiratoryDateFromFileIndex == 0)
             {
-                RespiratoryDateFromFileTimer.Interval = this.RespiratoryDateFromFile[this.RespiratoryDateFromFileIndex].Key;
+                RespiratoryDateFromFileTimer.Interval = 100;
             }
             else
             {
                 // The next tick fires after the recorded gap between this sample and the previous
                 // one. The timer therefore replays the original sampling rhythm. Equal timestamps
-                // give a zero interval, which System.Timers.Timer rejects.
-                this.RespiratoryDateFromFileTimer.Interval =
+                // give 1 ms, as System.Timers.Timer rejects a zero interval.
+                this.RespiratoryDateFromFileTimer.Interval = Math.Max(1,
                     this.RespiratoryDateFromFile[this.RespiratoryDateFromFileIndex].Key
-                    - this.RespiratoryDateFromFile[this.RespiratoryDateFromFileIndex - 1].Key;
+                    - this.RespiratoryDateFromFile[this.RespiratoryDateFromFileIndex - 1].Key);
             }
         }
 
@@ -1347,10 +1354,16 @@ namespace GarneNor.DeviceDefinitions
 
             this.initializeConnectionVersion2();
 
-            if (DeviceType != enDeviceType.srEEGTrigger)
+            // A device that failed to open stays Disconnected.
+            if (this.deviceStatus == DeviceConnectionState.Disconnected)
             {
-                // Applies the name received in an earlier ping reply. The EEG interface keeps the
-                // name given to the constructor.
+                return;
+            }
+
+            if (DeviceType != enDeviceType.srEEGTrigger && this._deviceName != "")
+            {
+                // Applies the name received in an earlier ping reply. The EEG interface, and a
+                // device with no reply yet, keep the name given to the constructor.
                 this.DeviceName = this._deviceName;
             }
 
@@ -1623,7 +1636,8 @@ namespace GarneNor.DeviceDefinitions
         private void EnableCheckAliveTimer(int aliveCheckerInterval)
         {
             this.aliveTimer.Interval = aliveCheckerInterval;
-            // The handler is added on every call, so repeated enabling stacks duplicate handlers.
+            // The handler is removed first so that repeated enabling keeps one handler.
+            this.aliveTimer.Elapsed -= new ElapsedEventHandler(this.OnCheckAlive);
             this.aliveTimer.Elapsed += new ElapsedEventHandler(this.OnCheckAlive);
             this.aliveTimer.Enabled = true;
         }
@@ -1635,6 +1649,7 @@ namespace GarneNor.DeviceDefinitions
         private void EnablePingKiller(long timeOut = 5000)
         {
             this.pingKiller.Interval = timeOut;
+            this.pingKiller.Elapsed -= new ElapsedEventHandler(this.OnExpectingPing);
             this.pingKiller.Elapsed += new ElapsedEventHandler(this.OnExpectingPing);
             this.pingKiller.Enabled = true;
         }
@@ -1665,10 +1680,14 @@ namespace GarneNor.DeviceDefinitions
 
             this.EnableCheckAliveTimer(1000);
 
-            while (true)
+            while (!((BackgroundWorker)pSender).CancellationPending)
             {
-                // Wait for data to be available
+                // Wait for data to be available; Close cancels the worker and wakes it to end
                 this.receivedDataEvent.WaitOne();
+                if (((BackgroundWorker)pSender).CancellationPending)
+                {
+                    return;
+                }
 
                 FTDI.FT_STATUS _ret = this.myFtdiDevice.GetRxBytesAvailable(ref bytesAvailable);
 
@@ -1683,9 +1702,12 @@ namespace GarneNor.DeviceDefinitions
                     uint numBytesRead = 0;
                     string received;
                     this.myFtdiDevice.Read(out received, bytesAvailable, ref numBytesRead);
-                    this.receivedBuffer += received;
+                    lock (this.receivedBufferLock)
+                    {
+                        this.receivedBuffer += received;
 
-                    this.prepareBuffer();
+                        this.prepareBuffer();
+                    }
                 }
             }
         }
@@ -1696,9 +1718,9 @@ namespace GarneNor.DeviceDefinitions
         /// <param name="deadLock"></param>
         private void prepareBuffer(int deadLock = 0)
         {
-            // Recursion guard for back-to-back frames in one read. The guard passes deadLock++ (a
-            // post-increment), so the recursive call receives the same value and the counter never
-            // advances.
+            // Recursion guard for back-to-back frames in one read: each recursive call passes
+            // deadLock + 1, so at most six frames are parsed per call and the rest wait for the
+            // next one.
             if (deadLock > 5)
             {
                 return;
@@ -1741,15 +1763,15 @@ namespace GarneNor.DeviceDefinitions
                         if (this.receivedBuffer.IndexOf("@") >= 0
                             && this.receivedBuffer.IndexOf("@") < this.receivedBuffer.IndexOf("!"))
                         {
-                            this.prepareBuffer(deadLock++);
+                            this.prepareBuffer(deadLock + 1);
                         }
                     }
                 }
                 else if (_endIndex >= 0)
                 {
-                    // advance in buffer or start anew otherwise; OK
+                    // advance in buffer past the stray end marker
 
-                    this.receivedBuffer = this.receivedBuffer.Remove(0, _endIndex);
+                    this.receivedBuffer = this.receivedBuffer.Remove(0, _endIndex + 1);
                 }
             }
         }
@@ -2234,11 +2256,10 @@ namespace GarneNor.DeviceDefinitions
 
                                 // Slope of the response signal in raw units per millisecond
                                 // against the previous sample. The sample timestamps are treated
-                                // as ticks for the TimeSpan, so two equal timestamps give a zero
-                                // interval, and an integer numerator divided by zero milliseconds
-                                // gives infinity or NaN rather than an exception.
-                                tmpDerivation = (_cuRawSignal - this.myRecentResponseHistory[this.myRecentResponseHistory.Count - 1].RawValue)
-                                    / (new TimeSpan(_cuTimestamp - this.myRecentResponseHistory[this.myRecentResponseHistory.Count - 1].DeviceTimeStamp)).TotalMilliseconds;
+                                // as ticks for the TimeSpan. A zero or negative time step gives a
+                                // zero slope instead of a division by zero.
+                                double tmpTime = (new TimeSpan(_cuTimestamp - this.myRecentResponseHistory[this.myRecentResponseHistory.Count - 1].DeviceTimeStamp)).TotalMilliseconds;
+                                tmpDerivation = tmpTime > 0 ? (_cuRawSignal - this.myRecentResponseHistory[this.myRecentResponseHistory.Count - 1].RawValue) / tmpTime : 0;
 
                                 // A response onset is a turn from falling or flat to rising while
                                 // the last sample sits below mid-scale 512. responseFallingEdge
@@ -2306,9 +2327,8 @@ namespace GarneNor.DeviceDefinitions
                         this.myRecentResponseTriggerOnsets = this.myResponseTriggerOnsets.FindAll(s => s.Key > responseLastTime - this.respiratoryHistoryLength);
                     }
 
-                    // Response samples are reported through the respiratory feedback event,
-                    // carrying the last parsed sample. If no valid pair arrived, zeros are sent.
-                    this.onRespiratoryFeedback.Invoke(null, new clsRespiratoryFeedbackEventArgs(this.DeviceID, _cuTimestamp, _cuRawSignal));
+                    // Response samples are reported through the response feedback event.
+                    this.onResponseFeedback?.Invoke(null, new clsResponseFeedbackEventArgs(this.DeviceID));
 
                     this.lastResponseFeedback = DateTime.Now.Ticks;
 
@@ -2682,9 +2702,10 @@ namespace GarneNor.DeviceDefinitions
             _ret = this.myFtdiDevice.SetEventNotification(FTDI.FT_EVENTS.FT_EVENT_RXCHAR | FTDI.FT_EVENTS.FT_EVENT_LINE_STATUS, this.receivedDataEvent);
             this.receivedDataHandler = new BackgroundWorker();
             this.receivedDataHandler.DoWork += new DoWorkEventHandler(this.ReadData);
+            this.receivedDataHandler.WorkerSupportsCancellation = true;
 
             // The receive loop is started once per BackgroundWorker. Each call creates a new FTDI
-            // instance and a new worker.
+            // instance and a new worker; Close ends the old one.
             if (!this.receivedDataHandler.IsBusy)
             {
                 this.receivedDataHandler.RunWorkerAsync();
@@ -2704,15 +2725,20 @@ namespace GarneNor.DeviceDefinitions
                     // close the port only if it is open
                     if (this.myFtdiDevice.IsOpen)
                     {
-                        // The port is closed before cycling. Status is set to Disconnected only
-                        // when the port was open.
-                        this.myFtdiDevice.Close();
+                        // The port is cycled and reset before it is closed. Status is set to
+                        // Disconnected only when the port was open.
 
                         // cycle the device using the port cycle command if supported
                         // this is used to put the device in a known (reset) state
                         this.myFtdiDevice.CyclePort();
 
                         this.myFtdiDevice.ResetPort();
+
+                        this.myFtdiDevice.Close();
+
+                        // The receive worker is woken to end
+                        this.receivedDataHandler.CancelAsync();
+                        this.receivedDataEvent.Set();
 
                         this.deviceStatus = DeviceConnectionState.Disconnected;
                     }
