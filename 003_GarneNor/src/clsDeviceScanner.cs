@@ -45,7 +45,7 @@ namespace GarneNor
         private FTD2XX_NET.FTDI myFtdiDevice; 
         private uint _uiBaudRate;
         private string _deviceName = "";
-        private string _deviveID = "";
+        private string _deviceID = "";
         private string _deviceVersion = "";
         private string _baudRate = "";
         private string _comPortName = "";
@@ -152,7 +152,7 @@ namespace GarneNor
 
             // This is set before any request goes out, so deviceIdentified files the reply under
             // this adapter's serial number.
-            _deviveID = ftdiDeviceList.SerialNumber.ToString();
+            _deviceID = ftdiDeviceList.SerialNumber;
 
             // Set desired baud rate
             ftstatus = myFtdiDevice.SetBaudRate(tmpBaudrate);
@@ -386,8 +386,6 @@ namespace GarneNor
             int stringStartIndex = receivedBuffer.IndexOf("@");
             int stringEndIndex = receivedBuffer.IndexOf("!");
 
-            receivedBuffer.TrimStart();
-
             if (stringStartIndex >= 0) //Start character is contained in received buffer
             {
                 if (stringStartIndex < stringEndIndex)
@@ -406,7 +404,6 @@ namespace GarneNor
 
                         processCommands(commandValueArray);
 
-                        tmpString = "";
                         // Another frame is parsed only when a complete one follows.
                         if (receivedBuffer.IndexOf("@") >= 0)
                             if (receivedBuffer.IndexOf("@") < receivedBuffer.IndexOf("!"))
@@ -445,7 +442,7 @@ namespace GarneNor
                     {
                         this._deviceName = "ALBEZO EEG Interface (EGI)";
                         this._deviceVersion = receivedData[2];
-                        this.deviceIdentified(this._deviveID, this._deviceName, enDeviceType.srEEGTrigger);
+                        this.deviceIdentified(this._deviceID, this._deviceName, enDeviceType.srEEGTrigger);
                     }
                     break;
 
@@ -466,28 +463,28 @@ namespace GarneNor
                     // identifying.
                     if (!String.IsNullOrEmpty(this._deviceName))
                     {
-                        string buildYear = "";
+                        string deviceType = "";
                         // Each nonzero field is a character code. Example: 50, 43, 0 give "2+",
                         // which is appended to the name and matched by IdentifyDevice.
-                        if (Convert.ToInt32(receivedData[1]) != 00)
-                            buildYear += Convert.ToString((char)Convert.ToInt32(receivedData[1]));
-                        if (Convert.ToInt32(receivedData[2]) != 00)
-                            buildYear += Convert.ToString((char)Convert.ToInt32(receivedData[2]));
-                        if (Convert.ToInt32(receivedData[3]) != 00)
-                            buildYear += Convert.ToString((char)Convert.ToInt32(receivedData[3]));
+                        if (Convert.ToInt32(receivedData[1]) != 0)
+                            deviceType += Convert.ToString((char)Convert.ToInt32(receivedData[1]));
+                        if (Convert.ToInt32(receivedData[2]) != 0)
+                            deviceType += Convert.ToString((char)Convert.ToInt32(receivedData[2]));
+                        if (Convert.ToInt32(receivedData[3]) != 0)
+                            deviceType += Convert.ToString((char)Convert.ToInt32(receivedData[3]));
 
-                        if (!string.IsNullOrEmpty(buildYear))
-                            this._deviceName = String.Format("{0} {1}", this._deviceName, buildYear);
-                        else if (buildYear != "EGI")
-                            buildYear = "unknown";
+                        if (!string.IsNullOrEmpty(deviceType))
+                            this._deviceName = String.Format("{0} {1}", this._deviceName, deviceType);
+                        else if (deviceType != "EGI")
+                            deviceType = "unknown";
 
-                        enDeviceType tmpDeviceType = IdentifyDevice(this._deviceName, buildYear);
+                        enDeviceType tmpDeviceType = IdentifyDevice(this._deviceName, deviceType);
 
                         //Workaround to deal with the EEG trigger and its long device name it misleads output module.
                         if (tmpDeviceType == enDeviceType.srEEGTrigger)
                             this._deviceName = "ALBEZO EEG Interface (EGI)";
 
-                        this.deviceIdentified(this._deviveID, this._deviceName, tmpDeviceType);
+                        this.deviceIdentified(this._deviceID, this._deviceName, tmpDeviceType);
                     }
                     else
                         SendCommand("@301!");
