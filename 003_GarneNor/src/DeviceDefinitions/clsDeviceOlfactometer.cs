@@ -67,7 +67,7 @@ namespace GarneNor.DeviceDefinitions
 
         private bool _isRespiratoryEnabled;
 
-        private enDeviceTTLTriggerState _trggerInState;
+        private enDeviceTTLTriggerState _triggerInState;
 
         private enDeviceRespiratoryState _respiratoryState;
 
@@ -120,7 +120,7 @@ namespace GarneNor.DeviceDefinitions
 
         public List<clsValve> channels = new List<clsValve>();
 
-        private ObservableCollection<clsValve> soleniodList = new ObservableCollection<clsValve>();
+        private ObservableCollection<clsValve> solenoidList = new ObservableCollection<clsValve>();
 
         public List<clsReceiveTrigger> receivedTriggers = new List<clsReceiveTrigger>();
 
@@ -194,11 +194,11 @@ namespace GarneNor.DeviceDefinitions
 
         private bool _isTriggeredExternal = true;
 
-        private List<KeyValuePair<double, long>> RespiratoryDateFromFile = new List<KeyValuePair<double, long>>();
+        private List<KeyValuePair<double, long>> RespiratoryDataFromFile = new List<KeyValuePair<double, long>>();
 
-        private int RespiratoryDateFromFileIndex = -1;
+        private int RespiratoryDataFromFileIndex = -1;
 
-        private System.Timers.Timer RespiratoryDateFromFileTimer = new System.Timers.Timer();
+        private System.Timers.Timer RespiratoryDataFromFileTimer = new System.Timers.Timer();
 
         private int waterPumpSpeed = 0;
 
@@ -479,16 +479,16 @@ namespace GarneNor.DeviceDefinitions
         {
             get
             {
-                return this._trggerInState;
+                return this._triggerInState;
             }
             set
             {
-                if (this._trggerInState == value)
+                if (this._triggerInState == value)
                 {
                     return;
                 }
 
-                this._trggerInState = value;
+                this._triggerInState = value;
                 this.RaisePropertyChanged("TTLTriggerState");
             }
         }
@@ -518,7 +518,7 @@ namespace GarneNor.DeviceDefinitions
         {
             get
             {
-                return this.soleniodList;
+                return this.solenoidList;
             }
             set
             {
@@ -527,7 +527,7 @@ namespace GarneNor.DeviceDefinitions
                     return;
                 }
 
-                this.soleniodList = value;
+                this.solenoidList = value;
                 this.RaisePropertyChanged("SolenoidList");
             }
         }
@@ -1227,22 +1227,22 @@ namespace GarneNor.DeviceDefinitions
         /// <param name="filePath"></param>
         public void LoadRespiratoryDataFromFile(string filePath)
         {
-            using (StreamReader _SHRD = new StreamReader(filePath))
+            using (StreamReader _reader = new StreamReader(filePath))
             {
-                this.RespiratoryDateFromFile.Clear();
+                this.RespiratoryDataFromFile.Clear();
 
-                _SHRD.ReadLine(); // skip header
+                _reader.ReadLine(); // skip header
 
-                RespiratoryDateFromFileTimer.Enabled = false;
+                RespiratoryDataFromFileTimer.Enabled = false;
 
                 // Sample times are rebased so the first sample sits 500 units before the current
                 // device time and later samples keep their offsets from the first file timestamp.
                 long _startSub = this.GetCurrentDeviceTime() - 500;
                 long _refTime = -1;
                 string[] _parts;
-                while (!_SHRD.EndOfStream)
+                while (!_reader.EndOfStream)
                 {
-                    _parts = _SHRD.ReadLine().Split(',');
+                    _parts = _reader.ReadLine().Split(',');
 
                     try
                     {
@@ -1251,11 +1251,11 @@ namespace GarneNor.DeviceDefinitions
                             _refTime = Convert.ToInt64(_parts[0]);
                             // The first data row sets the time origin. Unparseable rows are logged
                             // and skipped.
-                            this.RespiratoryDateFromFile.Add(new KeyValuePair<double, long>(_startSub, Convert.ToInt64(_parts[1])));
+                            this.RespiratoryDataFromFile.Add(new KeyValuePair<double, long>(_startSub, Convert.ToInt64(_parts[1])));
                         }
                         else
                         {
-                            this.RespiratoryDateFromFile.Add(new KeyValuePair<double, long>(_startSub + (Convert.ToDouble(_parts[0]) - _refTime), Convert.ToInt64(_parts[1])));
+                            this.RespiratoryDataFromFile.Add(new KeyValuePair<double, long>(_startSub + (Convert.ToDouble(_parts[0]) - _refTime), Convert.ToInt64(_parts[1])));
                         }
                     }
                     catch (Exception _ex)
@@ -1264,12 +1264,12 @@ namespace GarneNor.DeviceDefinitions
                     }
                 }
 
-                this.RespiratoryDateFromFileIndex = 0;
-                this.RespiratoryDateFromFileTimer.Interval = 100;
+                this.RespiratoryDataFromFileIndex = 0;
+                this.RespiratoryDataFromFileTimer.Interval = 100;
                 // The handler is removed first so that loading a file again keeps one subscription.
-                this.RespiratoryDateFromFileTimer.Elapsed -= this.FakeRespiratoryTimer_Elapsed;
-                this.RespiratoryDateFromFileTimer.Elapsed += this.FakeRespiratoryTimer_Elapsed;
-                this.RespiratoryDateFromFileTimer.Enabled = true;
+                this.RespiratoryDataFromFileTimer.Elapsed -= this.FakeRespiratoryTimer_Elapsed;
+                this.RespiratoryDataFromFileTimer.Elapsed += this.FakeRespiratoryTimer_Elapsed;
+                this.RespiratoryDataFromFileTimer.Enabled = true;
 
                 this.RespiratoryInterval = 100;
                 this.RespiratoryState = enDeviceRespiratoryState.Enabled;
@@ -1286,33 +1286,33 @@ namespace GarneNor.DeviceDefinitions
             {
                 this.receivedBuffer +=
                     string.Format("@130,{0}.{1},!",
-                    this.RespiratoryDateFromFile[this.RespiratoryDateFromFileIndex].Key,
-                    this.RespiratoryDateFromFile[this.RespiratoryDateFromFileIndex].Value);
+                    this.RespiratoryDataFromFile[this.RespiratoryDataFromFileIndex].Key,
+                    this.RespiratoryDataFromFile[this.RespiratoryDataFromFileIndex].Value);
 
                 this.prepareBuffer();
             }
 
             // jump up one data point each x microseconds,...
             // ...and restart with the first one after end is reached
-            this.RespiratoryDateFromFileIndex
+            this.RespiratoryDataFromFileIndex
 
-                = this.RespiratoryDateFromFile.Count > this.RespiratoryDateFromFileIndex + 1
-                ? this.RespiratoryDateFromFileIndex + 1
+                = this.RespiratoryDataFromFile.Count > this.RespiratoryDataFromFileIndex + 1
+                ? this.RespiratoryDataFromFileIndex + 1
                 : 0;
 
             // After a wrap, the first sample follows after the 100 ms set at loading.
-            if (this.RespiratoryDateFromFileIndex == 0)
+            if (this.RespiratoryDataFromFileIndex == 0)
             {
-                RespiratoryDateFromFileTimer.Interval = 100;
+                RespiratoryDataFromFileTimer.Interval = 100;
             }
             else
             {
                 // The next tick fires after the recorded gap between this sample and the previous
                 // one. The timer therefore replays the original sampling rhythm. Equal timestamps
                 // give 1 ms, as System.Timers.Timer rejects a zero interval.
-                this.RespiratoryDateFromFileTimer.Interval = Math.Max(1,
-                    this.RespiratoryDateFromFile[this.RespiratoryDateFromFileIndex].Key
-                    - this.RespiratoryDateFromFile[this.RespiratoryDateFromFileIndex - 1].Key);
+                this.RespiratoryDataFromFileTimer.Interval = Math.Max(1,
+                    this.RespiratoryDataFromFile[this.RespiratoryDataFromFileIndex].Key
+                    - this.RespiratoryDataFromFile[this.RespiratoryDataFromFileIndex - 1].Key);
             }
         }
 
@@ -1383,7 +1383,7 @@ namespace GarneNor.DeviceDefinitions
             // is changed only through the UI context, so its clear and adds run later, in posted
             // order.
             this.channels.Clear();
-            // remove items from soleniodList
+            // remove items from solenoidList
 
             this.uiCtx.Post(o =>
             {
@@ -2119,7 +2119,7 @@ namespace GarneNor.DeviceDefinitions
                                 _subProcessOK = true;
                             }
 
-                            double peaAvgStim = 0, peaAvgFlush = 0, peaAvgStim2 = 0, peaAvgFlush2 = 0;
+                            double avgStim = 0, avgFlush = 0, avgStim2 = 0, avgFlush2 = 0;
 
                             // Averages are published only after six samples. A sensor counts as
                             // present as soon as either of its averages is non-negative.
@@ -2127,21 +2127,21 @@ namespace GarneNor.DeviceDefinitions
                             {
                                 for (int i = 0; i < this.flowDataStim1.Count; i++)
                                 {
-                                    peaAvgStim += this.flowDataStim1[i];
+                                    avgStim += this.flowDataStim1[i];
                                 }
 
-                                peaAvgStim /= this.flowDataStim1.Count;
-                                this.StimulusFlowRate1 = peaAvgStim;
+                                avgStim /= this.flowDataStim1.Count;
+                                this.StimulusFlowRate1 = avgStim;
 
                                 for (int i = 0; i < this.flowDataFlush1.Count; i++)
                                 {
-                                    peaAvgFlush += this.flowDataFlush1[i];
+                                    avgFlush += this.flowDataFlush1[i];
                                 }
 
-                                peaAvgFlush /= this.flowDataFlush1.Count;
-                                this.FlushFlowRate1 = peaAvgFlush;
+                                avgFlush /= this.flowDataFlush1.Count;
+                                this.FlushFlowRate1 = avgFlush;
 
-                                if (peaAvgStim >= 0 || peaAvgFlush >= 0)
+                                if (avgStim >= 0 || avgFlush >= 0)
                                 {
                                     this.HasFlowSensorB1 = true;
                                 }
@@ -2151,21 +2151,21 @@ namespace GarneNor.DeviceDefinitions
                             {
                                 for (int i = 0; i < this.flowDataStim2.Count; i++)
                                 {
-                                    peaAvgStim2 += this.flowDataStim2[i];
+                                    avgStim2 += this.flowDataStim2[i];
                                 }
 
-                                peaAvgStim2 /= this.flowDataStim2.Count;
-                                this.StimulusFlowRate2 = peaAvgStim2;
+                                avgStim2 /= this.flowDataStim2.Count;
+                                this.StimulusFlowRate2 = avgStim2;
 
                                 for (int i = 0; i < this.flowDataFlush2.Count; i++)
                                 {
-                                    peaAvgFlush2 += this.flowDataFlush2[i];
+                                    avgFlush2 += this.flowDataFlush2[i];
                                 }
 
-                                peaAvgFlush2 /= this.flowDataFlush2.Count;
-                                this.FlushFlowRate2 = peaAvgFlush2;
+                                avgFlush2 /= this.flowDataFlush2.Count;
+                                this.FlushFlowRate2 = avgFlush2;
 
-                                if (peaAvgStim2 >= 0 || peaAvgFlush2 >= 0)
+                                if (avgStim2 >= 0 || avgFlush2 >= 0)
                                 {
                                     this.HasFlowSensorB2 = true;
                                 }
@@ -2232,7 +2232,7 @@ namespace GarneNor.DeviceDefinitions
 
                     // Records whether any stimulus valve was open when the sample arrived. The
                     // flag is stored with each sample.
-                    bool vastimmung = this.channels.Where<clsValve>(
+                    bool stimulusValveOpen = this.channels.Where<clsValve>(
                         x => x.ValveType == enValveType.Stimulant
                         && x.ValveState == enValveState.open).Count() > 0;
 
@@ -2272,11 +2272,11 @@ namespace GarneNor.DeviceDefinitions
                                     this.isResponseTriggered = true;
                                     this.myResponseTriggerOnsets.Add(new KeyValuePair<long, int>(_cuTimestamp, _cuRawSignal));
 
-                                    DateTime _cssCurrent = DateTime.Now; // a little faster than _ts=DateTime.Now.Ticks;
-                                    this.receivedTriggers.Add(new clsReceiveTrigger(this.ConvertToDeviceTime(_cssCurrent), enTriggerSource.responseSensor));
+                                    DateTime _now = DateTime.Now; // a little faster than _ts=DateTime.Now.Ticks;
+                                    this.receivedTriggers.Add(new clsReceiveTrigger(this.ConvertToDeviceTime(_now), enTriggerSource.responseSensor));
 
-                                    this.onAnnounceTrigger.Invoke(null, new clsTriggerEventArgs(this.DeviceID, _cssCurrent.Ticks, _cuTimestamp, enTriggerType.responseAnalog));
-                                    this.onAnnounceResponseTrigger?.Invoke(null, new clsResponseTriggerEventArgs(this.DeviceID, _cssCurrent.Ticks, _cuTimestamp));
+                                    this.onAnnounceTrigger.Invoke(null, new clsTriggerEventArgs(this.DeviceID, _now.Ticks, _cuTimestamp, enTriggerType.responseAnalog));
+                                    this.onAnnounceResponseTrigger?.Invoke(null, new clsResponseTriggerEventArgs(this.DeviceID, _now.Ticks, _cuTimestamp));
                                 }
                                 else if (Math.Sign(tmpDerivation) < 0 && Math.Sign(tmpDerivation2) < 0
                                     && this.responseFallingEdge && this.myRecentResponseHistory.Last().RawValue > 512)
@@ -2312,8 +2312,8 @@ namespace GarneNor.DeviceDefinitions
                                 _curveMeta = enAnalogMeta.none;
                             }
 
-                            this.myResponseHistory.Add(new clsAnalogSignalTupel(_cuTimestamp, _cuRawSignal, _cuRawSignal, vastimmung, tmpDerivation, _curveMeta, -1));
-                            this.myRecentResponseHistory.Add(new clsAnalogSignalTupel(_cuTimestamp, _cuRawSignal, _cuRawSignal, vastimmung, tmpDerivation, _curveMeta, -1));
+                            this.myResponseHistory.Add(new clsAnalogSignalTupel(_cuTimestamp, _cuRawSignal, _cuRawSignal, stimulusValveOpen, tmpDerivation, _curveMeta, -1));
+                            this.myRecentResponseHistory.Add(new clsAnalogSignalTupel(_cuTimestamp, _cuRawSignal, _cuRawSignal, stimulusValveOpen, tmpDerivation, _curveMeta, -1));
 
                             responseLastTime = this.myResponseHistory.Last().DeviceTimeStamp;
                         }
@@ -2352,7 +2352,7 @@ namespace GarneNor.DeviceDefinitions
         private void ProcessRespiratorySignal(long timeStamp, int rawSignal)
         {
             long respirationLastTime = -1;
-            bool vastimmung = this.channels.Where<clsValve>(
+            bool stimulusValveOpen = this.channels.Where<clsValve>(
                 x => x.ValveType == enValveType.Stimulant
                 && x.ValveState == enValveState.open).Count() > 0;
             int tmpMin = 0, tmpMax = 1024, tmpValue = 0;
@@ -2412,14 +2412,14 @@ namespace GarneNor.DeviceDefinitions
                     this.isRespiratoryTriggered = true;
 
                     this.myRespiratoryTriggerOnsets.Add(new KeyValuePair<long, int>(timeStamp, _scaledSignal));
-                    DateTime _cRSCurrent = DateTime.Now;
-                    this.receivedTriggers.Add(new clsReceiveTrigger(this.ConvertToDeviceTime(_cRSCurrent), enTriggerSource.respiratorySensor));
+                    DateTime _now = DateTime.Now;
+                    this.receivedTriggers.Add(new clsReceiveTrigger(this.ConvertToDeviceTime(_now), enTriggerSource.respiratorySensor));
 
-                    this.onAnnounceTrigger.Invoke(null, new clsTriggerEventArgs(this.DeviceID, _cRSCurrent.Ticks, timeStamp, enTriggerType.respiratoryAnalogInhalationOnset));
+                    this.onAnnounceTrigger.Invoke(null, new clsTriggerEventArgs(this.DeviceID, _now.Ticks, timeStamp, enTriggerType.respiratoryAnalogInhalationOnset));
 
                     this.onAnnounceRespiratoryTrigger?.Invoke(
                                         this,
-                                        new clsRespiratoryTriggerEventArgs(this.DeviceID, _cRSCurrent.Ticks, timeStamp, enTriggerType.respiratoryAnalogInhalationOnset));
+                                        new clsRespiratoryTriggerEventArgs(this.DeviceID, _now.Ticks, timeStamp, enTriggerType.respiratoryAnalogInhalationOnset));
                 }
                 else if (Math.Sign(_tmpDeriv) <= 0 && Math.Sign(_tmpBeforeDeriv) >= 0 && this.respirationFallingEdge && tmpValue > tmpThreshold)
                 {
@@ -2428,15 +2428,15 @@ namespace GarneNor.DeviceDefinitions
 
                     this.myRespiratoryTriggerOnsets.Add(new KeyValuePair<long, int>(timeStamp, -_scaledSignal));
 
-                    DateTime _cRSCurrent = DateTime.Now;
-                    this.receivedTriggers.Add(new clsReceiveTrigger(this.ConvertToDeviceTime(_cRSCurrent), enTriggerSource.respiratorySensor));
+                    DateTime _now = DateTime.Now;
+                    this.receivedTriggers.Add(new clsReceiveTrigger(this.ConvertToDeviceTime(_now), enTriggerSource.respiratorySensor));
 
-                    this.onAnnounceTrigger.Invoke(null, new clsTriggerEventArgs(this.DeviceID, _cRSCurrent.Ticks, timeStamp, enTriggerType.respiratoryAnalogExhalationOnset));
+                    this.onAnnounceTrigger.Invoke(null, new clsTriggerEventArgs(this.DeviceID, _now.Ticks, timeStamp, enTriggerType.respiratoryAnalogExhalationOnset));
 
                     try
                     {
                         this.onAnnounceRespiratoryTrigger.Invoke(null,
-                                            new clsRespiratoryTriggerEventArgs(this.DeviceID, _cRSCurrent.Ticks, timeStamp, enTriggerType.respiratoryAnalogExhalationOnset));
+                                            new clsRespiratoryTriggerEventArgs(this.DeviceID, _now.Ticks, timeStamp, enTriggerType.respiratoryAnalogExhalationOnset));
                     }
                     catch (Exception _ex)
                     {
@@ -2479,8 +2479,8 @@ namespace GarneNor.DeviceDefinitions
             }
 
             // this does not need any normalization here as this is a 1:1 projection to port value
-            this.myRespiratoryHistory.Add(new clsAnalogSignalTupel(timeStamp, rawSignal, this.mapValue(rawSignal, tmpMin, tmpMax), vastimmung, _tmpDeriv, _curveMeta, -1));
-            this.myRecentRespiratoryHistory.Add(new clsAnalogSignalTupel(timeStamp, rawSignal, this.mapValue(rawSignal, tmpMin, tmpMax), vastimmung, _tmpDeriv, _curveMeta, -1));
+            this.myRespiratoryHistory.Add(new clsAnalogSignalTupel(timeStamp, rawSignal, this.mapValue(rawSignal, tmpMin, tmpMax), stimulusValveOpen, _tmpDeriv, _curveMeta, -1));
+            this.myRecentRespiratoryHistory.Add(new clsAnalogSignalTupel(timeStamp, rawSignal, this.mapValue(rawSignal, tmpMin, tmpMax), stimulusValveOpen, _tmpDeriv, _curveMeta, -1));
 
             respirationLastTime = this.myRespiratoryHistory.Last().DeviceTimeStamp;
 
@@ -3178,7 +3178,7 @@ namespace GarneNor.DeviceDefinitions
 
         public void setDeviceType(string customDeviceType)
         {
-            StringBuilder ports = new StringBuilder("@335");
+            StringBuilder command = new StringBuilder("@335");
             char[] arrOfName = customDeviceType.ToCharArray();
             // The type is sent as exactly three character codes, zero-padded, and longer names are
             // truncated. For example, "G2" becomes "@335,71,50,0!".
@@ -3186,16 +3186,16 @@ namespace GarneNor.DeviceDefinitions
             {
                 if (i < arrOfName.Length)
                 {
-                    ports.Append(",");
-                    ports.Append((int)arrOfName[i]);
+                    command.Append(",");
+                    command.Append((int)arrOfName[i]);
                 }
                 else
                 {
-                    ports.Append(",0");
+                    command.Append(",0");
                 }
             }
-            ports.Append("!");
-            this.SendCommand(ports.ToString());
+            command.Append("!");
+            this.SendCommand(command.ToString());
         }
 
         public void getFreeMemory()
