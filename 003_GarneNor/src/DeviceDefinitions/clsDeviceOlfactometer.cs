@@ -1565,7 +1565,7 @@ namespace GarneNor.DeviceDefinitions
         {
             if (this.DeviceType == enDeviceType.srEEGTrigger)
             {
-                this.SendCommand(string.Format("@11!"));
+                this.SendCommand("@11!");
             }
         }
 
@@ -1626,7 +1626,7 @@ namespace GarneNor.DeviceDefinitions
             this._baudRate = _tmpBaudrate;
             Thread.Sleep(1000);
             this.myFtdiDevice.SetBaudRate(this._baudRate);
-            this.SendCommand(string.Format("@321!"));
+            this.SendCommand("@321!");
         }
 
         /// <summary>
@@ -1728,12 +1728,9 @@ namespace GarneNor.DeviceDefinitions
 
             this.receivedBuffer = this.receivedBuffer.TrimStart();
 
-            // A frame runs from '@' to the first '!'. The indexes are taken before the second
-            // TrimStart, and that trim has no effect because the buffer was already trimmed.
+            // A frame runs from '@' to the first '!'.
             int _startIndex = this.receivedBuffer.IndexOf("@");
             int _endIndex = this.receivedBuffer.IndexOf("!");
-
-            this.receivedBuffer = this.receivedBuffer.TrimStart();
 
             // Without any '@' no frame can start, so the whole buffer is dropped to keep it from
             // growing.
@@ -1758,7 +1755,6 @@ namespace GarneNor.DeviceDefinitions
 
                         string[] _temparray = _temp.Split(',');
                         this.processCommands(_temparray);
-                        _temp = "";
 
                         if (this.receivedBuffer.IndexOf("@") >= 0
                             && this.receivedBuffer.IndexOf("@") < this.receivedBuffer.IndexOf("!"))
@@ -1828,7 +1824,7 @@ namespace GarneNor.DeviceDefinitions
                     }
                     else
                     {
-                        this.DeviceName = string.Format("{0}", this._deviceName);
+                        this.DeviceName = this._deviceName;
                     }
 
                     if (this.DeviceType == enDeviceType.srRespiratoryAdapter)
@@ -2041,7 +2037,7 @@ namespace GarneNor.DeviceDefinitions
                     break;
 
                 case "413":
-                    this.AirPump = receivedData[2] == "1" ? true : false;
+                    this.AirPump = receivedData[2] == "1";
 
                     break;
 
@@ -2560,7 +2556,7 @@ namespace GarneNor.DeviceDefinitions
             {
                 // Linear rescale of original into 0..1024, clamped at both ends. For example, with
                 // min 200 and max 700, 450 gives floor(250*1024/500) = 512.
-                int tmpReturn = (int)Math.Floor((((original - min) * 1024.0) / (max - min)) + 0.0);
+                int tmpReturn = (int)Math.Floor(((original - min) * 1024.0) / (max - min));
 
                 if (tmpReturn > 1024)
                 {
@@ -2643,7 +2639,7 @@ namespace GarneNor.DeviceDefinitions
                 this.deviceStatus = DeviceConnectionState.Disconnected;
 
                 clsDeviceErrorLogger.logError(
-                    new Exception(string.Format("Failed to open device (error " + _ret.ToString() + ")")), "initializeConnectionVersion2", "");
+                    new Exception("Failed to open device (error " + _ret.ToString() + ")"), "initializeConnectionVersion2", "");
                 return;
             }
 
@@ -2655,7 +2651,7 @@ namespace GarneNor.DeviceDefinitions
                 this.deviceStatus = DeviceConnectionState.Disconnected;
 
                 clsDeviceErrorLogger.logError(
-                    new Exception(string.Format("Failed to open device (error " + _ret.ToString() + ")")), "initializeConnectionVersion2", "");
+                    new Exception("Failed to open device (error " + _ret.ToString() + ")"), "initializeConnectionVersion2", "");
 
                 return;
             }
@@ -2666,7 +2662,7 @@ namespace GarneNor.DeviceDefinitions
                 this.deviceStatus = DeviceConnectionState.Disconnected;
 
                 clsDeviceErrorLogger.logError(
-                    new Exception(string.Format("Failed to set data characteristics (error " + _ret.ToString() + ")")), "initializeConnectionVersion2", "");
+                    new Exception("Failed to set data characteristics (error " + _ret.ToString() + ")"), "initializeConnectionVersion2", "");
                 return;
             }
 
@@ -2679,7 +2675,7 @@ namespace GarneNor.DeviceDefinitions
                 this.deviceStatus = DeviceConnectionState.Disconnected;
 
                 clsDeviceErrorLogger.logError(
-                    new Exception(string.Format("Failed to set flow control (error " + _ret.ToString() + ")")), "initializeConnectionVersion2", "");
+                    new Exception("Failed to set flow control (error " + _ret.ToString() + ")"), "initializeConnectionVersion2", "");
                 return;
             }
 
@@ -2691,7 +2687,7 @@ namespace GarneNor.DeviceDefinitions
                 this.deviceStatus = DeviceConnectionState.Disconnected;
 
                 clsDeviceErrorLogger.logError(
-                    new Exception(string.Format("Failed to set timeouts (error " + _ret.ToString() + ")")), "initializeConnectionVersion2", "");
+                    new Exception("Failed to set timeouts (error " + _ret.ToString() + ")"), "initializeConnectionVersion2", "");
                 return;
             }
 
@@ -2862,14 +2858,14 @@ namespace GarneNor.DeviceDefinitions
         }
 
         /// <summary>
-        /// Update anati-cipated state of analog valves to hardware
+        /// Update anticipated state of analog valves to hardware
         /// </summary>
         private void UpdateAnalogValves()
         {
         }
 
         /// <summary>
-        /// Update anatici{ated state of digital valves to hardware
+        /// Update anticipated state of digital valves to hardware
         /// </summary>
         /// <returns>True if transmitted</returns>
         private bool UpdateDigitalValves()
@@ -2995,7 +2991,7 @@ namespace GarneNor.DeviceDefinitions
         {
             this.PinAuditInterval = -1;
             this.PinAuditList = "";
-            this.SendCommand(string.Format("@121,0!"));
+            this.SendCommand("@121,0!");
             this.SniffSensorState = enSniffSensorState.Disabled;
         }
 

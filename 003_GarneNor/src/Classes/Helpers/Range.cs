@@ -42,12 +42,12 @@ namespace GarneNor.Classes.Helpers
                 {
                     // A negative start such as "-2-4", or any other malformed entry, makes
                     // int.Parse throw from here.
-                    var rangeStars = entry.Split(new char[] { '-' });
+                    var rangeEnds = entry.Split(new char[] { '-' });
 
 
-                    int a = int.Parse(rangeStars[0]);
-                    int b = int.Parse(rangeStars[1]);
-                    outputList.AddRange(range(a, b).AsEnumerable());
+                    int a = int.Parse(rangeEnds[0]);
+                    int b = int.Parse(rangeEnds[1]);
+                    outputList.AddRange(range(a, b));
                 }
             }
             return outputList;
