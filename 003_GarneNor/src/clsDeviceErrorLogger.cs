@@ -43,11 +43,11 @@ namespace GarneNor
             testToolPath();
 
             // The header names this library's assembly and version, not the application's.
-            var infoMsg = Assembly.GetExecutingAssembly().GetName();
-            var infoVersion = infoMsg.Version;
+            var assemblyName = Assembly.GetExecutingAssembly().GetName();
+            var infoVersion = assemblyName.Version;
 
             var sb = new StringBuilder();
-            sb.AppendLine($"{infoMsg.ToString()} {infoVersion.ToString()}");
+            sb.AppendLine($"{assemblyName} {infoVersion}");
             sb.AppendLine($"--------------------------------------");
             sb.AppendLine($"Timestamp: {DateTime.Now}");
             sb.AppendLine($"Error in: {sourceFunctionName}");
